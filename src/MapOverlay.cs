@@ -301,12 +301,13 @@ namespace InfernoMap
                 BuildUgui();
             }
 
-            if (Plugin.ClearOnSceneChange.Value)
+            // The scene is tracked either way, since the status line reports it.
+            string scene = SceneManager.GetActiveScene().name;
+            if (scene != _lastScene)
             {
-                string scene = SceneManager.GetActiveScene().name;
-                if (scene != _lastScene)
+                _lastScene = scene;
+                if (Plugin.ClearOnSceneChange.Value)
                 {
-                    _lastScene = scene;
                     _trail.Clear();
                 }
             }
