@@ -240,14 +240,14 @@ namespace InfernoMap
                 float ppu = _pixelsPerUnit * Res / Plugin.PanelSize.Value;
                 // Points within 3 texels of the edge are skipped so they don't overdraw the
                 // border.
-                float halfWorld = Res * 0.5f - 3f;
+                float halfTexels = Res * 0.5f - 3f;
                 int c = Res / 2;
 
                 int n = _trail.Count;
                 for (int k = 0; k < n; k++)
                 {
                     Vector2 r = (_trail[k] - _playerPos) * ppu;
-                    if (Mathf.Abs(r.x) > halfWorld || Mathf.Abs(r.y) > halfWorld)
+                    if (Mathf.Abs(r.x) > halfTexels || Mathf.Abs(r.y) > halfTexels)
                     {
                         continue;
                     }
